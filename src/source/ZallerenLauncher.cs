@@ -43,7 +43,7 @@ static class ZallerenLauncher
     const string TARGET = "pc";                       // 伺服器上 manifest 所在的子路徑
     const string LAUNCHER_REL = "launcher/ZalveRix.exe"; // manifest 裡的啟動器路徑
 
-    static string Home = Environment.GetEnvironmentVariable("ZALLEREN_HOME") ?? AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+    static string Home = Environment.GetEnvironmentVariable("ZALLEREN_HOME") ?? AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
     static Form form;
     static Label label;
     static string result = "";
@@ -263,8 +263,8 @@ static class ZallerenLauncher
             foreach (Dictionary<string, object> f in files)
             {
                 string rel = Convert.ToString(f["path"]);
-                keep.Add(rel.Replace('/', '\\'));
-                string local_file = Path.Combine(Www, rel.Replace('/', '\\'));
+                keep.Add(rel.Replace('/', Path.DirectorySeparatorChar));
+                string local_file = Path.Combine(Www, rel.Replace('/', Path.DirectorySeparatorChar));
                 if (rel.Contains("..") || Path.IsPathRooted(rel))
                     throw new Exception("manifest 路徑不合法：" + rel);
                 if (!File.Exists(local_file) || Sha1(local_file) != Convert.ToString(f["sha1"]))
@@ -282,7 +282,7 @@ static class ZallerenLauncher
                 foreach (Dictionary<string, object> f in bad)
                 {
                     string rel = Convert.ToString(f["path"]);
-                    string dest = Path.Combine(tmp, rel.Replace('/', '\\'));
+                    string dest = Path.Combine(tmp, rel.Replace('/', Path.DirectorySeparatorChar));
                     Directory.CreateDirectory(Path.GetDirectoryName(dest));
                     Say(L("下載更新 ", "下载更新 ", "アップデートをダウンロード中 ", "Downloading update ") + (++n) + " / " + bad.Count);
                     using (TimedClient c = new TimedClient() { Timeout = 15000 })
@@ -300,7 +300,7 @@ static class ZallerenLauncher
             // ---- 第四步：全部下載好才覆蓋 ----
             foreach (Dictionary<string, object> f in bad)
             {
-                string rel = Convert.ToString(f["path"]).Replace('/', '\\');
+                string rel = Convert.ToString(f["path"]).Replace('/', Path.DirectorySeparatorChar);
                 string src = Path.Combine(tmp, rel);
                 string dst = Path.Combine(Www, rel);
                 Directory.CreateDirectory(Path.GetDirectoryName(dst));
@@ -339,7 +339,7 @@ static class ZallerenLauncher
         // 上次換下來的舊檔，這時已不在執行，刪掉；刪不掉下次再刪
         if (File.Exists(old)) try { File.Delete(old); } catch { }
 
-        string src = Path.Combine(Www, LAUNCHER_REL.Replace('/', '\\'));
+        string src = Path.Combine(Www, LAUNCHER_REL.Replace('/', Path.DirectorySeparatorChar));
         string want = null;
         Dictionary<string, object> man = ReadManifest(Path.Combine(Www, "manifest.json"));
         if (man == null || !man.ContainsKey("files") || !File.Exists(src)) return;
