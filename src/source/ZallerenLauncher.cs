@@ -61,8 +61,8 @@ static class ZallerenLauncher
         catch { }
     }
 
-    static string Www { get { return Path.Combine(Home, "game"); } }
-    static string Exe { get { return Path.Combine(Www, "Zalleren.exe"); } }
+    static string GameDir { get { return Path.Combine(Home, "game"); } }
+    static string Exe { get { return Path.Combine(GameDir, "Zalleren.exe"); } }
 
     static bool Running()
     {
@@ -98,7 +98,7 @@ static class ZallerenLauncher
     {
         try
         {
-            string f = Path.Combine(Www, "Zalleren_Data/StreamingAssets/art/title/locales.json");
+            string f = Path.Combine(GameDir, "Zalleren_Data/StreamingAssets/art/title/locales.json");
             Dictionary<string, object> j = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(f, Encoding.UTF8));
             string want = L("zh-Hant", "zh-Hans", "ja", "en");
             foreach (Dictionary<string, object> t in (ArrayList)j["titles"])
@@ -164,7 +164,7 @@ static class ZallerenLauncher
             return;
         }
 
-        Dictionary<string, object> m = ReadManifest(Path.Combine(Www, "manifest.json"));
+        Dictionary<string, object> m = ReadManifest(Path.Combine(GameDir, "manifest.json"));
         Log((result == "" ? "已是最新" : result) + "｜本機版本 " + Ver(m));
         if (result != "") { Say(result); System.Threading.Thread.Sleep(1600); }
 
@@ -239,7 +239,7 @@ static class ZallerenLauncher
     static string Update()
     {
         // ---- 第一步：依清單找第一台拿得到 manifest 的伺服器 ----
-        Dictionary<string, object> local = ReadManifest(Path.Combine(Www, "manifest.json"));
+        Dictionary<string, object> local = ReadManifest(Path.Combine(GameDir, "manifest.json"));
         foreach (string s in Servers())
         {
             string m = s + "/" + TARGET + "/";
@@ -264,7 +264,7 @@ static class ZallerenLauncher
             {
                 string rel = Convert.ToString(f["path"]);
                 keep.Add(rel.Replace('/', Path.DirectorySeparatorChar));
-                string local_file = Path.Combine(Www, rel.Replace('/', Path.DirectorySeparatorChar));
+                string local_file = Path.Combine(GameDir, rel.Replace('/', Path.DirectorySeparatorChar));
                 if (rel.Contains("..") || Path.IsPathRooted(rel))
                     throw new Exception("manifest 路徑不合法：" + rel);
                 if (!File.Exists(local_file) || Sha1(local_file) != Convert.ToString(f["sha1"]))
@@ -302,22 +302,22 @@ static class ZallerenLauncher
             {
                 string rel = Convert.ToString(f["path"]).Replace('/', Path.DirectorySeparatorChar);
                 string src = Path.Combine(tmp, rel);
-                string dst = Path.Combine(Www, rel);
+                string dst = Path.Combine(GameDir, rel);
                 Directory.CreateDirectory(Path.GetDirectoryName(dst));
                 if (File.Exists(dst)) File.Delete(dst);
                 File.Move(src, dst);
             }
 
             // 清單上沒有的檔案一併刪除（舊版遺留）
-            if (Directory.Exists(Www))
-                foreach (string f in Directory.GetFiles(Www, "*", SearchOption.AllDirectories))
+            if (Directory.Exists(GameDir))
+                foreach (string f in Directory.GetFiles(GameDir, "*", SearchOption.AllDirectories))
                 {
-                    string rel = f.Substring(Www.Length + 1);
+                    string rel = f.Substring(GameDir.Length + 1);
                     if (rel == "manifest.json") continue;
                     if (!keep.Contains(rel)) File.Delete(f);
                 }
 
-            File.WriteAllText(Path.Combine(Www, "manifest.json"), json, new UTF8Encoding(false)); // 寫下載到的原文，下次拿來比對版本
+            File.WriteAllText(Path.Combine(GameDir, "manifest.json"), json, new UTF8Encoding(false)); // 寫下載到的原文，下次拿來比對版本
             try { Directory.Delete(tmp, true); } catch { }
 
             string notes = server.ContainsKey("notes") ? Convert.ToString(server["notes"]) : "";
@@ -339,9 +339,9 @@ static class ZallerenLauncher
         // 上次換下來的舊檔，這時已不在執行，刪掉；刪不掉下次再刪
         if (File.Exists(old)) try { File.Delete(old); } catch { }
 
-        string src = Path.Combine(Www, LAUNCHER_REL.Replace('/', Path.DirectorySeparatorChar));
+        string src = Path.Combine(GameDir, LAUNCHER_REL.Replace('/', Path.DirectorySeparatorChar));
         string want = null;
-        Dictionary<string, object> man = ReadManifest(Path.Combine(Www, "manifest.json"));
+        Dictionary<string, object> man = ReadManifest(Path.Combine(GameDir, "manifest.json"));
         if (man == null || !man.ContainsKey("files") || !File.Exists(src)) return;
         foreach (Dictionary<string, object> f in (ArrayList)man["files"])
             if (Convert.ToString(f["path"]) == LAUNCHER_REL) want = Convert.ToString(f["sha1"]);
@@ -393,7 +393,7 @@ static class ZallerenLauncher
     static void Launch()
     {
         ProcessStartInfo si = new ProcessStartInfo(Exe);
-        si.WorkingDirectory = Www;
+        si.WorkingDirectory = GameDir;
         si.UseShellExecute = false;
         Process.Start(si);
     }
