@@ -242,12 +242,12 @@ static class ZallerenLauncher
         Dictionary<string, object> local = ReadManifest(Path.Combine(GameDir, "manifest.json"));
         foreach (string s in Servers())
         {
-            string m = s + "/" + TARGET + "/";
+            string url = s + "/" + TARGET + "/";
             string json;
             try
             {
                 using (TimedClient c = new TimedClient() { Timeout = 4000, Encoding = Encoding.UTF8 })
-                    json = c.DownloadString(m + "manifest.json?t=" + DateTime.UtcNow.Ticks);
+                    json = c.DownloadString(url + "manifest.json?t=" + DateTime.UtcNow.Ticks);
             }
             catch { continue; }    // 抓不到版號就換下一台，不碰本機
 
@@ -286,7 +286,7 @@ static class ZallerenLauncher
                     Directory.CreateDirectory(Path.GetDirectoryName(dest));
                     Say(L("下載更新 ", "下载更新 ", "アップデートをダウンロード中 ", "Downloading update ") + (++n) + " / " + bad.Count);
                     using (TimedClient c = new TimedClient() { Timeout = 15000 })
-                        c.DownloadFile(m + rel + "?v=" + Ver(server), dest); // v=<版本>：換版本就換網址，避免拿到快取的舊檔
+                        c.DownloadFile(url + rel + "?v=" + Ver(server), dest); // v=<版本>：換版本就換網址，避免拿到快取的舊檔
                     if (Sha1(dest) != Convert.ToString(f["sha1"]))
                         throw new Exception("檔案檢查碼不符：" + rel);
                 }
