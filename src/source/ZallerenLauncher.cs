@@ -145,7 +145,7 @@ static class ZallerenLauncher
             if (Running())
             {
                 Say(L("遊戲已經在執行中。\n要更新請先關掉遊戲，再開一次這個啟動器。", "游戏已经在运行中。\n要更新请先关闭游戏，再打开一次这个启动器。", "ゲームはすでに起動しています。\nアップデートするには、ゲームを終了してからランチャーをもう一度開いてください。", "The game is already running.\nTo update, close the game and open this launcher again."));
-                System.Threading.Thread.Sleep(2500);
+                Thread.Sleep(2500);
                 form.BeginInvoke((MethodInvoker)delegate { form.Close(); });
                 return;
             }
@@ -166,7 +166,7 @@ static class ZallerenLauncher
 
         Dictionary<string, object> m = ReadManifest(Path.Combine(GameDir, "manifest.json"));
         Log((result == "" ? "已是最新" : result) + "｜本機版本 " + Ver(m));
-        if (result != "") { Say(result); System.Threading.Thread.Sleep(1600); }
+        if (result != "") { Say(result); Thread.Sleep(1600); }
 
         if (Environment.GetEnvironmentVariable("ZALLEREN_NO_LAUNCH") != "1")
             Launch();
@@ -212,7 +212,7 @@ static class ZallerenLauncher
             foreach (string l in File.ReadAllLines(f))
             {
                 string s = l.Trim();
-                if (s != "" && !s.StartsWith("#") && !Array.Exists(RETIRED, new Predicate<string>(r => s.StartsWith(r))))
+                if (s != "" && !s.StartsWith("#") && !Array.Exists(RETIRED, r => s.StartsWith(r)))
                     list.Add(s.TrimEnd('/'));
             }
         // ZALLEREN_ONLY_SERVERS_TXT=1 時只用 servers.txt（排查用）
